@@ -15,7 +15,6 @@ using System.Globalization;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using Zorro.Core;
 
 namespace HolidayHat;

@@ -9,7 +9,6 @@ using HolidayHat.Compatibility;
 using HolidayHat.Utilities;
 using Photon.Pun;
 using Photon.Realtime;
-using Peak.Network;
 using UnityEngine;
 using Zorro.Core;
 using BepInEx.Logging;

@@ -1,5 +1,4 @@
 using System;
-using Unity;
 using UnityEngine;
 using System.Runtime.CompilerServices;
 
