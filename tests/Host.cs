@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using BepInEx;
 using BepInEx.Bootstrap;
-using HolidayHat.Behaviour;
 using HolidayHat.Example;
 using Photon.Pun;
 using Photon.Realtime;
@@ -65,14 +64,14 @@ public static class Host
     /// <summary>An RPC as it reaches this client.</summary>
     public static void Receive(string method, params object[] parameters) => World.View.RPC(method, PhotonNetwork.LocalPlayer, parameters);
 
-    /// <summary>The room's date and every player's boot date, as the players send them.</summary>
+    /// <summary>The room's date, and every player's boot date and default hat 3, as received.</summary>
     public static void SetDates(DateTime date)
     {
-        Receive(nameof(HolidayHatHandler.RPC_SyncRoomStartupTimestamp), date.Ticks);
+        HolidayHatPlugin.ReceiveTimestamp(date.Ticks);
         foreach (Player player in new[] { PhotonNetwork.LocalPlayer, Remote })
         {
-            Receive(nameof(HolidayHatHandler.RPC_SyncDefaultHat), player.ActorNumber, 3);
-            Receive(nameof(HolidayHatHandler.RPC_SyncBootDate), player.ActorNumber, date.Year, date.Month, date.Day);
+            HolidayHatPlugin.UpdatePlayerDefaultHatIndex(player, 3);
+            HolidayHatPlugin.UpdatePlayerBootDate(player, date);
         }
     }
 
