@@ -27,7 +27,6 @@ namespace Photon.Pun
     public enum RpcTarget
     {
         All,
-        Others,
     }
 
     [AttributeUsage(AttributeTargets.Method)]
@@ -80,12 +79,10 @@ namespace Photon.Pun
     {
         public Player Owner { get; set; }
 
+        /// <summary>To all: runs here at once, and is sent to the other players.</summary>
         public void RPC(string methodName, RpcTarget target, params object[] parameters)
         {
-            if (target == RpcTarget.All)
-            {
-                Run(methodName, parameters);
-            }
+            Run(methodName, parameters);
 
             if (PhotonNetwork.HasRemotePlayers)
             {

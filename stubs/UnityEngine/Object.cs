@@ -7,7 +7,7 @@ using System.Reflection;
 
 namespace UnityEngine;
 
-public enum FindObjectsSortMode { None, InstanceID }
+public enum FindObjectsSortMode { None }
 
 public class Object
 {
@@ -73,8 +73,6 @@ public sealed class GameObject : Object
     public bool activeSelf { get; private set; } = true;
 
     public bool activeInHierarchy => activeSelf && (transform.parent is null || transform.parent.gameObject.activeInHierarchy);
-
-    public GameObject gameObject => this;
 
     /// <summary>Activating an object wakes the components that have not woken yet, as the engine does.</summary>
     public void SetActive(bool value)

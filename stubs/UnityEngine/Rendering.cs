@@ -63,15 +63,10 @@ public class Texture : Object
 
 public class Texture2D : Texture
 {
+    /// <summary>A blank texture; nothing is drawn, so its size is not kept.</summary>
     public Texture2D(int width, int height)
     {
-        this.width = width;
-        this.height = height;
     }
-
-    public int width { get; }
-
-    public int height { get; }
 }
 
 public sealed class Shader : Object
