@@ -15,6 +15,9 @@ public class HolidayHatTests
 {
     public static readonly string[] HolidayHats = ["PartyHat", "HeartArrowHeadHat", "StPatrickHat", "FishHat", "BunnyEars", "HardHat", "PilgrimHat", "SantaHat", "Ribbon"];
 
+    /// <summary>The hat renderers from index 40 on, once the plug-in has inserted its own.</summary>
+    public static readonly string[] InsertedHats = [.. HolidayHats.Prepend("HolidayHatPlaceholder").Append("OverrideHat_0").Append("OverrideHat_1")];
+
     private static CustomizationRefs ScoutRefs => Host.Scout.refs.customization.refs;
 
     [Fact]
@@ -41,7 +44,7 @@ public class HolidayHatTests
         Renderer[] hats = copy.refs.customization.refs.playerHats;
 
         Assert.Equal(52, hats.Length);
-        Assert.Equal(HolidayHats.Prepend("HolidayHatPlaceholder").Append("OverrideHat_0").Append("OverrideHat_1"), hats.Skip(40).Select(h => h.name));
+        Assert.Equal(InsertedHats, hats.Skip(40).Select(h => h.name));
         Transform bone = copy.transform.Find(GameWorld.HatBonePath);
         Assert.All(hats.Skip(41).Take(9), hat =>
         {

@@ -31,7 +31,7 @@ public class PassportDummyTests
         dummy.UpdateDummy(null);
 
         Renderer[] hats = dummy.refs.playerHats;
-        Assert.Equal(HolidayHatTests.HolidayHats.Prepend("HolidayHatPlaceholder").Append("OverrideHat_0").Append("OverrideHat_1"), hats.Skip(40).Select(h => h.name));
+        Assert.Equal(HolidayHatTests.InsertedHats, hats.Skip(40).Select(h => h.name));
         Assert.Equal("Hat_01", Host.Shown(dummy.refs).name);
         Assert.DoesNotContain(hats[48].materials, HolidayHatPlugin.SantaHatPrefab.GetComponent<Renderer>().materials.Contains);
     }
