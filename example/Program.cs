@@ -4,7 +4,6 @@
 // --skin-color-sliders to load the SkinColorSliders stand-in first.
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using BepInEx.Bootstrap;
 using DG.Tweening;
@@ -17,7 +16,9 @@ using SkinColorSliders;
 using UnityEngine;
 
 bool skinColorSliders = args.Contains("--skin-color-sliders");
-DateTime[] remoteBootDates = args.Where(a => a != "--skin-color-sliders").Select(a => DateTime.ParseExact(a, "yyyy-MM-dd", CultureInfo.InvariantCulture)).ToArray();
+// Each boot date goes as the three numbers a remote client sends; the plug-in itself refuses an
+// impossible one.
+int[][] remoteBootDates = args.Where(a => a != "--skin-color-sliders").Select(a => a.Split('-').Select(int.Parse).ToArray()).ToArray();
 
 var world = new GameWorld();
 if (skinColorSliders)
@@ -45,8 +46,8 @@ for (int i = 0; i < remoteBootDates.Length; i++)
     var remote = new Player(i + 2, $"Remote{i + 1}");
     PhotonNetwork.EnterRoom(remote);
     world.View.RPC(nameof(HolidayHatHandler.RPC_SyncDefaultHat), PhotonNetwork.LocalPlayer, remote.ActorNumber, i + 1);
-    DateTime date = remoteBootDates[i];
-    world.View.RPC(nameof(HolidayHatHandler.RPC_SyncBootDate), PhotonNetwork.LocalPlayer, remote.ActorNumber, date.Year, date.Month, date.Day);
+    int[] date = remoteBootDates[i];
+    world.View.RPC(nameof(HolidayHatHandler.RPC_SyncBootDate), PhotonNetwork.LocalPlayer, remote.ActorNumber, date[0], date[1], date[2]);
     characters.Add(world.SpawnCharacter(remote.NickName, remote));
 }
 

@@ -94,7 +94,7 @@ public class HolidayHatTests
         Assert.Equal("OverrideHat_0", Host.Shown(ScoutRefs).name);
 
         // The pilgrim hat takes the outfit's hat and shoe materials.
-        Host.SetDates(HolidayHatPlugin.GetMondayOfMonth(DateTime.Today.Year, 11, 4, new GregorianCalendar()).AddDays(3));
+        Host.SetDates(HolidayHatPlugin.GetThursdayOfMonth(DateTime.Today.Year, 11, 4, new GregorianCalendar()));
         Host.Wear(PhotonNetwork.LocalPlayer);
         Material[] pilgrim = Host.Shown(ScoutRefs).materials;
         CustomizationOption fit = Host.World.customization.fits[0];

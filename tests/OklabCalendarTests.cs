@@ -100,6 +100,20 @@ public class CalendarTests
     }
 
     [Fact]
+    public void MothersAndFathersDayAndUSThanksgivingFallOnTheirRealDatesInAnyYear()
+    {
+        int HatOn(DateTime date)
+        {
+            Host.SetDates(date);
+            return HolidayHatPlugin.GetHatOrDefault(Host.Remote);
+        }
+
+        Assert.Equal(8, HatOn(new DateTime(2027, 5, 9)));
+        Assert.Equal(33, HatOn(new DateTime(2025, 6, 15)));
+        Assert.Equal(Host.HatIndex("PilgrimHat"), HatOn(new DateTime(2028, 11, 23)));
+    }
+
+    [Fact]
     public void HatIndexesAreKeyedByMonthAndDayAndARoomTimestampPicksThem()
     {
         HolidayHatPlugin.SetHatIndex(new DateTime(1999, 7, 7), 12);

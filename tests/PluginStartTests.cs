@@ -26,7 +26,7 @@ public class PluginStartTests
 
         Assert.Equal(27, HolidayHatPlugin.GetHatIndex(Host.ThisYear(10, 31)));
         Assert.Equal(7, HolidayHatPlugin.GetHatIndex(Host.ThisYear(11, 11)));
-        DateTime blackFriday = HolidayHatPlugin.GetMondayOfMonth(DateTime.Today.Year, 11, 4, new GregorianCalendar()).AddDays(4);
+        DateTime blackFriday = HolidayHatPlugin.GetThursdayOfMonth(DateTime.Today.Year, 11, 4, new GregorianCalendar()).AddDays(1);
         Assert.Equal(21, HolidayHatPlugin.GetHatIndex(blackFriday));
 
         Assert.Equal("M_NoRender", HolidayHatPlugin.NoRenderMaterial.name);

@@ -66,7 +66,9 @@ public class SyncTests
         }
 
         int otherYear = Year + 1;
-        while (HolidayHatPlugin.GetGregorianEaster(otherYear).DayOfYear == HolidayHatPlugin.GetGregorianEaster(Year).DayOfYear)
+        // Easter on 1 April is April Fools' Day, which gives the fish hat.
+        while (HolidayHatPlugin.GetGregorianEaster(otherYear).DayOfYear == HolidayHatPlugin.GetGregorianEaster(Year).DayOfYear
+               || HolidayHatPlugin.GetGregorianEaster(otherYear) is { Month: 4, Day: 1 })
         {
             otherYear++;
         }
@@ -75,6 +77,20 @@ public class SyncTests
         Assert.Equal(Host.HatIndex("Ribbon"), HatFor(new DateTime(Year - 1, 12, 26)));
         Assert.Equal(27, HatFor(new DateTime(Year - 1, 10, 31)));
         Assert.Equal(3, HatFor(new DateTime(Year - 1, 8, 15)));
+    }
+
+    [Fact]
+    public void ABootDateWithoutAHolidayOrNoBootDateGivesThePlayersDefaultHat()
+    {
+        Host.SetDates(Host.ThisYear(12, 25));
+        HolidayHatPlugin.UpdatePlayerBootDate(Host.Remote, Host.ThisYear(12, 24));
+        Assert.Equal(3, HolidayHatPlugin.GetHatOrDefault(Host.Remote));
+
+        var undated = new Player(6, "Undated");
+        HolidayHatPlugin.UpdatePlayerDefaultHatIndex(undated, 5);
+        Assert.Equal(Host.HatIndex("SantaHat"), HolidayHatPlugin.GetHatOrDefault(undated));
+        HolidayHatPlugin.ReceiveTimestamp(Host.ThisYear(8, 15).Ticks);
+        Assert.Equal(5, HolidayHatPlugin.GetHatOrDefault(undated));
     }
 
     [Fact]

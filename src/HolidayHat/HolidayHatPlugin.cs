@@ -136,16 +136,15 @@ public class HolidayHatPlugin : BaseUnityPlugin
         // are computed for the current year only, so their month/day keys are wrong for any other
         // year. GetHatOrDefault recomputes when years differ for that reason.
         SetHatIndex(new DateTime(DateTime.Today.Year, 4, 22), 35);
-        // Second Sunday strictly after 2 May (Mother's Day). For 2024: 1 May is a Wednesday, the
-        // first Sunday found is 5 May, and the result is 12 May.
+        // Second Sunday of May (Mother's Day).
         SetHatIndex(GetNbSundayAfter(new DateTime(DateTime.Today.Year, 5, 1, cal), 2, cal), 8);
-        // Third Sunday found after 2 June (Father's Day). This matches the value
+        // Third Sunday of June (Father's Day). This matches the value
         // CheckSecularHolidays returns "33" for.
         SetHatIndex(GetNbSundayAfter(new DateTime(DateTime.Today.Year, 6, 1, cal), 3, cal), 33);
         SetHatIndex(new DateTime(DateTime.Today.Year, 10, 31), 27);
-        // Four days after the fourth Monday of November, i.e. one day after the "US Thanksgiving"
-        // date used in CheckSecularHolidays. This keys Black Friday, which returns "21" there.
-        SetHatIndex(cal.AddDays(GetMondayOfMonth(DateTime.Today.Year, 11, 4, cal), 3 + 1), 21);
+        // One day after the fourth Thursday of November, the "US Thanksgiving" date used in
+        // CheckSecularHolidays. This keys Black Friday, which returns "21" there.
+        SetHatIndex(cal.AddDays(GetThursdayOfMonth(DateTime.Today.Year, 11, 4, cal), 1), 21);
         SetHatIndex(new DateTime(DateTime.Today.Year, 11, 11), 7);
 
         // Assets, prefabs and ClientDate are set only inside this callback. Until it runs, the
@@ -286,7 +285,7 @@ public class HolidayHatPlugin : BaseUnityPlugin
 
     private static DateTime GetNbSundayAfter(DateTime date, int nb, Calendar cal)
     {
-        DateTime t = cal.AddDays(date, 1);
+        DateTime t = cal.AddDays(date, -1);
         DateTime ws = cal.AddDays(t, 7 - (int)t.DayOfWeek);
 
         return cal.AddDays(ws, 7 * nb - 7);
@@ -327,6 +326,15 @@ public class HolidayHatPlugin : BaseUnityPlugin
         DateTime firstMonday = firstDayOfMonth.AddDays((int)firstDayOfMonth.DayOfWeek > 1 ? 7 + (1 - (int)firstDayOfMonth.DayOfWeek) : firstDayOfMonth.DayOfWeek == DayOfWeek.Sunday ? 1 : 0);
 
         return nbMonday == 1 ? firstMonday : firstMonday.AddDays(7 * (nbMonday - 1));
+    }
+
+    public static DateTime GetThursdayOfMonth(int year, int month, int nbThursday, Calendar c)
+    {
+        DateTime firstDayOfMonth = new (year, month, 1, c);
+
+        DateTime firstThursday = firstDayOfMonth.AddDays(((int)DayOfWeek.Thursday - (int)firstDayOfMonth.DayOfWeek + 7) % 7);
+
+        return firstThursday.AddDays(7 * (nbThursday - 1));
     }
 
     #endregion Secular Date Calculations
@@ -408,9 +416,8 @@ public class HolidayHatPlugin : BaseUnityPlugin
             return "HardHat.prefab";
         }
 
-        // Three days after the fourth Monday of November. Black Friday below is one day after this
-        // value.
-        DateTime thanksgivingUS = cal.AddDays(GetMondayOfMonth(cal.GetYear(td), 11, 4, cal), 3);
+        // Fourth Thursday of November. Black Friday below is one day after this value.
+        DateTime thanksgivingUS = GetThursdayOfMonth(cal.GetYear(td), 11, 4, cal);
         // Second Monday of October.
         DateTime thanksgiving = GetMondayOfMonth(cal.GetYear(td), 10, 2, cal);
         Log.LogDebug($"In {cal.GetYear(td)}, Thanksgiving (US) is {thanksgivingUS}");
@@ -585,7 +592,8 @@ public class HolidayHatPlugin : BaseUnityPlugin
 
     public static int GetHatOrDefault(Player player)
     {
-        // Players without a recorded boot date follow the room-wide HolidayHatIndex.
+        // Players without a recorded boot date follow the room-wide HolidayHatIndex, or their default
+        // hat when the room has no holiday.
         if (_playerBootDates.TryGetValue(player, out var date))
         {
             // holidayDictionary only holds movable holidays as they fall in this client's year, so
@@ -610,11 +618,11 @@ public class HolidayHatPlugin : BaseUnityPlugin
                 return _hatIndexLookup[s.Replace(".prefab", "")];
             }
 
-            return ShouldUseDefaultHat(player) ? GetDefaultPlayerHat(player) : GetHatIndex(date);
+            return ShouldUseDefaultHat(player) || !HasHatIndex(date) ? GetDefaultPlayerHat(player) : GetHatIndex(date);
         }
         
         Log.LogDebug($"Falling back to hat @ {HolidayHatIndex}");
-        return HolidayHatIndex;
+        return ShouldUseDefaultHat(player) ? GetDefaultPlayerHat(player) : HolidayHatIndex;
     }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]

@@ -123,12 +123,10 @@ public static class HolidayHatPatcher {
         HolidayHatPlugin.SetHatIndex(mondaySept, customization.hats.Length - 1);
         HolidayHatPlugin.SetHatLookup("HardHat", customization.hats.Length - 1);
         
-        var fourthThursNov = HolidayHatPlugin.GetMondayOfMonth(DateTime.Today.Year, 11, 4, gregCal);
+        var fourthThursNov = HolidayHatPlugin.GetThursdayOfMonth(DateTime.Today.Year, 11, 4, gregCal);
         var secThursOct = HolidayHatPlugin.GetMondayOfMonth(DateTime.Today.Year, 10, 2, gregCal);
         CreateHatOption(customization, "PilgrimHat", HolidayHatPlugin.PilgrimHatIcon);
-        // GetMondayOfMonth returns a Monday, so adding 3 days gives the Thursday of that week. For
-        // example, a Monday on the 22nd becomes Thursday the 25th.
-        HolidayHatPlugin.SetHatIndex(gregCal.AddDays(fourthThursNov, 3), customization.hats.Length - 1);
+        HolidayHatPlugin.SetHatIndex(fourthThursNov, customization.hats.Length - 1);
         // This Monday value is used without any day offset.
         HolidayHatPlugin.SetHatIndex(secThursOct, customization.hats.Length - 1);
         HolidayHatPlugin.SetHatLookup("PilgrimHat", customization.hats.Length - 1);
