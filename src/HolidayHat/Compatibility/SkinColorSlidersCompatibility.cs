@@ -40,7 +40,7 @@ public static class SkinColorSlidersCompatibility
 
         // Stops at whichever comes first, the hat index range or the end of the dummy's hat array,
         // so a shorter array never overflows.
-        for (int hatIndex = HolidayHatPlugin.MinHatIndex; hatIndex < HolidayHatPlugin.MaxHatIndex && hatIndex < pcd.refs.playerHats.Length; hatIndex++)
+        for (int hatIndex = HolidayHatPlugin.MinHatIndex; hatIndex <= HolidayHatPlugin.MaxHatIndex && hatIndex < pcd.refs.playerHats.Length; hatIndex++)
         {
             Material[] holidayHatMaterials = pcd.refs.playerHats[hatIndex].materials;
             foreach (Material material in holidayHatMaterials)

@@ -701,7 +701,7 @@ public static class HolidayHatPatcher {
 
         // The skin colour comes from the vanilla skin at the given index.
         Color skinColor = Singleton<Customization>.Instance.skins[index].color;
-        for (int i= HolidayHatPlugin.MinHatIndex, len = __instance.refs.playerHats.Length; i < HolidayHatPlugin.MaxHatIndex && i < len; i++) {
+        for (int i= HolidayHatPlugin.MinHatIndex, len = __instance.refs.playerHats.Length; i <= HolidayHatPlugin.MaxHatIndex && i < len; i++) {
             var materials = __instance.refs.playerHats[i].materials;
             
             foreach (var m in materials) {
