@@ -124,11 +124,11 @@ public static class HolidayHatPatcher {
         HolidayHatPlugin.SetHatLookup("HardHat", customization.hats.Length - 1);
         
         var fourthThursNov = HolidayHatPlugin.GetThursdayOfMonth(DateTime.Today.Year, 11, 4, gregCal);
-        var secThursOct = HolidayHatPlugin.GetMondayOfMonth(DateTime.Today.Year, 10, 2, gregCal);
+        var secondMondayOct = HolidayHatPlugin.GetMondayOfMonth(DateTime.Today.Year, 10, 2, gregCal);
         CreateHatOption(customization, "PilgrimHat", HolidayHatPlugin.PilgrimHatIcon);
         HolidayHatPlugin.SetHatIndex(fourthThursNov, customization.hats.Length - 1);
         // This Monday value is used without any day offset.
-        HolidayHatPlugin.SetHatIndex(secThursOct, customization.hats.Length - 1);
+        HolidayHatPlugin.SetHatIndex(secondMondayOct, customization.hats.Length - 1);
         HolidayHatPlugin.SetHatLookup("PilgrimHat", customization.hats.Length - 1);
         
         CreateHatOption(customization, "SantaHat", HolidayHatPlugin.SantaHatIcon);
@@ -426,9 +426,9 @@ public static class HolidayHatPatcher {
 
                 // Shoe materials listed here keep their full tint. Every other shoe material gets
                 // its tint cut to a quarter, so a tint of (0.8, 0.8, 0.8) becomes (0.2, 0.2, 0.2).
-                var willowChead = shoeMaterial.name is "M_AviatorFur" or "M_Tarnished Gold Starboy Fit" or "M_Willow_Swamp_MassChara";
+                var keepsFullTint = shoeMaterial.name is "M_AviatorFur" or "M_Tarnished Gold Starboy Fit" or "M_Willow_Swamp_MassChara";
  
-                if (willowChead) {
+                if (keepsFullTint) {
                     brightnessMul = 1f;
                 }
 
@@ -624,10 +624,10 @@ public static class HolidayHatPatcher {
     [HarmonyPostfix]
     [HarmonyBefore(["hatmaker1.hats", "hatmaker2.smorehats", "unknown.flarebits-who_up_pea-ing_their_king-moremustommats", "hatmaker3.BigHamHats", 
         "hatmaker4.crumphats", "my.hatmaker5.MyMousyWig", "hatmaker3.HatEmporium", "BobaHats", "hatmaker6.toomanyhats", "MoreCustomizations"])]
-    public static void PlayerCustomizationDummyPrefix(PlayerCustomizationDummy __instance, Player player) {
+    public static void PlayerCustomizationDummyPostfix(PlayerCustomizationDummy __instance, Player player) {
         // A null player means the local player's passport dummy.
-        Player player2 = player ?? PhotonNetwork.LocalPlayer;
-        PersistentPlayerData pData = GameHandler.GetService<PersistentPlayerDataService>().GetPlayerData(player2);
+        Player dummyPlayer = player ?? PhotonNetwork.LocalPlayer;
+        PersistentPlayerData pData = GameHandler.GetService<PersistentPlayerDataService>().GetPlayerData(dummyPlayer);
         int outfit = CharacterCustomization.GetFitIndex(pData);
         
         int currentHat = pData.customizationData.currentHat;
@@ -637,9 +637,9 @@ public static class HolidayHatPatcher {
         
 
         if (currentHat == HolidayHatPlugin.HolidayHatCosmeticIndex) {
-            currentHat = HolidayHatPlugin.GetHatOrDefault(player2);
+            currentHat = HolidayHatPlugin.GetHatOrDefault(dummyPlayer);
             HolidayHatPlugin.Log.LogDebug(
-                    $"Showing Hat '{__instance.refs.playerHats[currentHat].gameObject.name}' on Dummy of {player2.NickName}...");
+                    $"Showing Hat '{__instance.refs.playerHats[currentHat].gameObject.name}' on Dummy of {dummyPlayer.NickName}...");
             // The dummy shows the dated hat in place of the placeholder slot.
             __instance.SetPlayerHat(currentHat);
         }
@@ -680,7 +680,7 @@ public static class HolidayHatPatcher {
                 // shows.
                 __instance.refs.playerHats[currentHat].transform.GetChild(0).gameObject.SetActive(false);
                 
-                HolidayHatPlugin.Log.LogDebug($"Hiding Fish Bones on Dummy of {player2.NickName}...");
+                HolidayHatPlugin.Log.LogDebug($"Hiding Fish Bones on Dummy of {dummyPlayer.NickName}...");
             }
             
             __instance.refs.playerHats[currentHat].SetMaterials(materialsD.ToList());
@@ -691,7 +691,7 @@ public static class HolidayHatPatcher {
     [HarmonyPostfix]
     [HarmonyAfter(["hatmaker1.hats", "hatmaker2.smorehats", "unknown.flarebits-who_up_pea-ing_their_king-moremustommats", "hatmaker3.BigHamHats", 
         "hatmaker4.crumphats", "my.hatmaker5.MyMousyWig", "hatmaker3.HatEmporium", "BobaHats", "hatmaker6.toomanyhats", "MoreCustomizations"])]
-    public static void PlayerCustomizationDummyPColorPrefix(PlayerCustomizationDummy __instance, int index) {
+    public static void PlayerCustomizationDummyPColorPostfix(PlayerCustomizationDummy __instance, int index) {
         // When the skin colour slider compatibility is active, it recolours the hats and the
         // vanilla path is skipped.
         if (SkinColorSlidersCompatibility.enabled) {
@@ -767,46 +767,46 @@ public static class HolidayHatPatcher {
             // The shift is a fraction of a turn. For example, 0.25 becomes 90 degrees.
             var hueShiftDeg = shiftVal * 360f;
 
-            var l = Oklab.ToOklch(adapted);
+            var skinLch = Oklab.ToOklch(adapted);
             // Grey skin has no hue in OkLCh (h is NaN), so the rotated hue is taken from the first
             // vanilla skin in the else branch.
-            if (!float.IsNaN(l.h)) {
-                l.h += hueShiftDeg; 
-                var alteredSkinColor = Oklab.ToColor(l);
+            if (!float.IsNaN(skinLch.h)) {
+                skinLch.h += hueShiftDeg; 
+                var alteredSkinColor = Oklab.ToColor(skinLch);
                 
                 // Hue of new skin color – knowing unchanged skin color hues...
-                Color.RGBToHSV(alteredSkinColor, out _, out var g, out var b);
+                Color.RGBToHSV(alteredSkinColor, out _, out var s, out var v);
                 // Hue stays the original one, and only the saturation and value change from the
                 // rotated colour are applied.
-                Color.RGBToHSV(adapted, out var r, out var g2, out var b2);
+                Color.RGBToHSV(adapted, out var h, out var s2, out var v2);
                 
                 // Calculate skin color delta
-                var gd = g - g2;
-                var bd = b - b2;
+                var sd = s - s2;
+                var vd = v - v2;
                 
                 // Adapt skin color to vanilla hue shift
-                adapted = Color.HSVToRGB(r, g2 + gd, b2 + bd);
+                adapted = Color.HSVToRGB(h, s2 + sd, v2 + vd);
             }
             else {
-                var dayoftenTemplar = Singleton<Customization>.Instance.skins[0].color;
+                var vanillaSkinColor = Singleton<Customization>.Instance.skins[0].color;
                 // Hue of hue-shifted vanilla skin color
-                var g1 = Oklab.ToOklch(dayoftenTemplar);
-                g1.h += hueShiftDeg;
+                var vanillaLch = Oklab.ToOklch(vanillaSkinColor);
+                vanillaLch.h += hueShiftDeg;
                 
                 // The result lies three quarters of the way from the shifted vanilla colour toward
                 // the player's colour.
-                var alteredSkinColor = Oklab.Lerp(Oklab.ToOklab(g1), Oklab.ToOklab(l), 0.75f);
+                var alteredSkinColor = Oklab.Lerp(Oklab.ToOklab(vanillaLch), Oklab.ToOklab(skinLch), 0.75f);
                 
                 // Hue of new skin color – knowing unchanged skin color hues...
-                Color.RGBToHSV(Oklab.ToColor(alteredSkinColor), out var h, out var g, out var b);
-                Color.RGBToHSV(adapted, out _, out var g2, out var b2);
+                Color.RGBToHSV(Oklab.ToColor(alteredSkinColor), out var h, out var s, out var v);
+                Color.RGBToHSV(adapted, out _, out var s2, out var v2);
                 
                 // Calculate skin color delta
-                var gd = g - g2;
-                var bd = b - b2;
+                var sd = s - s2;
+                var vd = v - v2;
                 
                 // Adapt skin color to vanilla hue shift
-                adapted = Color.HSVToRGB(h, g2 + gd, b2 + bd);
+                adapted = Color.HSVToRGB(h, s2 + sd, v2 + vd);
             }
         }
 
@@ -862,17 +862,17 @@ public static class HolidayHatPatcher {
             if (HolidayHatPlugin.customHolidayHats[index].name.StartsWith("Fish")) {
                 // Child 0 of the fish hat is the bones mesh. For skeletons it replaces the fish,
                 // and the materials edited from here on are the bones' materials.
-                var fishBody = c.refs.playerHats[currentHat].transform.GetChild(0).gameObject;
+                var fishBones = c.refs.playerHats[currentHat].transform.GetChild(0).gameObject;
                 if (isSkel) {
                     c.refs.playerHats[currentHat].enabled = false;
-                    fishBody.SetActive(true);
-                    materials = fishBody.GetComponent<Renderer>().materials;
+                    fishBones.SetActive(true);
+                    materials = fishBones.GetComponent<Renderer>().materials;
                     shouldBeFish = true;
                     HolidayHatPlugin.Log.LogDebug($"Showing Fish Bones on {player.NickName}...");
                 }
                 else {
                     c.refs.playerHats[currentHat].enabled = true;
-                    fishBody.SetActive(false);
+                    fishBones.SetActive(false);
                     HolidayHatPlugin.Log.LogDebug($"Hiding Fish Bones on {player.NickName}...");
                 }
             }
@@ -952,10 +952,10 @@ public static class HolidayHatPatcher {
             }
 
             if (shouldBeFish) {
-                var fishah = c.refs.playerHats[currentHat].transform.GetChild(0).GetComponent<Renderer>();
+                var fishBonesRenderer = c.refs.playerHats[currentHat].transform.GetChild(0).GetComponent<Renderer>();
                 // The fish bones renderer gets the materials, while the hidden fish renderer keeps
                 // its own.
-                fishah.SetMaterials(materials.ToList());
+                fishBonesRenderer.SetMaterials(materials.ToList());
                 
                 RefreshHolidayHatHide(c.refs.playerHats[currentHat].transform.GetChild(0).GetComponent<Renderer>(), c._character, showOff: 100f);
                 UpdateHatShadow(c.refs.playerHats[currentHat].transform.GetChild(0).GetComponent<MeshFilter>(), c, c.refs.playerHats[currentHat].transform);
@@ -1045,7 +1045,7 @@ public static class HolidayHatPatcher {
         // inserts them into that one, and returning to a previous one inserts them again.
         if (__instance != lastModifiedDummy) {
             lastModifiedDummy = __instance;
-            Player player2 = player ?? PhotonNetwork.LocalPlayer;
+            Player dummyPlayer = player ?? PhotonNetwork.LocalPlayer;
             var hatObject = GetHatObject(__instance.refs.transform)!;
             var beforeHats = __instance.refs.playerHats[^2..];
             var originalHats = __instance.refs.playerHats[..^2];
@@ -1058,14 +1058,14 @@ public static class HolidayHatPatcher {
             __instance.refs.playerHats = originalHats.AddToArray(placeholder.GetComponent<Renderer>())
                 .AddRangeToArray(beforeHats);
             HolidayHatPlugin.Log.LogInfo(
-                $"Inserted Hat '{placeholder.name}' @ [{originalHats.Length + 1}] for Dummy of {player2.NickName}!");
+                $"Inserted Hat '{placeholder.name}' @ [{originalHats.Length + 1}] for Dummy of {dummyPlayer.NickName}!");
 
             for (var index = 0; index < HolidayHatPlugin.customHolidayHats.Count; index++) {
                 GameObject hat = HolidayHatPlugin.customHolidayHats[index];
 
 
                 GameObject hatObj = Object.Instantiate(hat, hatObject, true);
-                hatObj.name = HolidayHat.HolidayHatPlugin.CleanedName(hatObj.name);
+                hatObj.name = HolidayHatPlugin.CleanedName(hatObj.name);
                 
                 SetLayerRecursively(hatObj.transform, hatObject.gameObject.layer);
 
@@ -1087,14 +1087,14 @@ public static class HolidayHatPatcher {
                 }
                 
                 HolidayHatPlugin.Log.LogDebug(
-                    $"Adding Hat '{hatObj.name}' for Dummy of {player2.NickName}...");
-                var hat1Transform = hat.transform;
+                    $"Adding Hat '{hatObj.name}' for Dummy of {dummyPlayer.NickName}...");
+                var prefabTransform = hat.transform;
 
                 // The prefab's position and rotation values are used as the offset relative to the
                 // Hat bone, the same as for characters.
-                hatObj.transform.localPosition = hat1Transform.position;
-                hatObj.transform.localRotation = hat1Transform.rotation;
-                hatObj.transform.localScale = hat1Transform.localScale;
+                hatObj.transform.localPosition = prefabTransform.position;
+                hatObj.transform.localRotation = prefabTransform.rotation;
+                hatObj.transform.localScale = prefabTransform.localScale;
 
                 hatObj.SetActive(false);
                 beforeHats = __instance.refs.playerHats[^2..];
@@ -1104,7 +1104,7 @@ public static class HolidayHatPatcher {
                 // index.
                 __instance.refs.playerHats = originalHats.AddToArray(renderers[0]).AddRangeToArray(beforeHats);
                 HolidayHatPlugin.Log.LogInfo(
-                    $"Inserted Hat '{hatObj.name}' @ [{originalHats.Length + 1}] for Dummy of {player2.NickName}!");
+                    $"Inserted Hat '{hatObj.name}' @ [{originalHats.Length + 1}] for Dummy of {dummyPlayer.NickName}!");
             }
         }
     }
