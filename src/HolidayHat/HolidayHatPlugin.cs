@@ -34,10 +34,10 @@ public class HolidayHatPlugin : BaseUnityPlugin
     public static int MinHatIndex = 0;
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    public static int GetHatIndex(DateTime date) => holidayDictionary[(new(2000, date.Date.Month, date.Date.Day))];
+    public static int GetHatIndex(DateTime date) => holidayDictionary[new(2000, date.Date.Month, date.Date.Day)];
     
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    public static bool HasHatIndex(DateTime date) => holidayDictionary.ContainsKey((new(2000, date.Date.Month, date.Date.Day)));
+    public static bool HasHatIndex(DateTime date) => holidayDictionary.ContainsKey(new(2000, date.Date.Month, date.Date.Day));
 
     private static Dictionary<DateTime, int> holidayDictionary = [];
 
@@ -126,7 +126,7 @@ public class HolidayHatPlugin : BaseUnityPlugin
         customHolidayHats = [];
 
         Harmony harmony = new (Id);
-        harmony.PatchAll(typeof(HolidayHat.Patchers.HolidayHatPatcher));
+        harmony.PatchAll(typeof(HolidayHatPatcher));
 
         DefaultPlayerHatIndex = Config.Bind("General", "Default Hat Index", 0, "The index hat to use when no holidays are currently happening, as it appears in the Passport. (starts at 0)");
 
@@ -194,8 +194,7 @@ public class HolidayHatPlugin : BaseUnityPlugin
         customHolidayHats.Add(SantaHatPrefab);
         customHolidayHats.Add(RibbonPrefab);
 
-        DateTime td = (DateTime.Today);
-        ClientDate = td;
+        ClientDate = DateTime.Today;
 
         HolidayHatIcon = bundle.LoadAsset<Texture2D>("HolidayHatOption.png");
         PartyHatIcon = bundle.LoadAsset<Texture2D>("PartyHatIcon.png");
@@ -348,9 +347,9 @@ public class HolidayHatPlugin : BaseUnityPlugin
     {
         GregorianCalendar cal = new ();
         // This is January 1st of td's own year.
-        var nextYear = new DateTime(cal.GetYear(td), 1, 1, cal);
+        var newYear = new DateTime(cal.GetYear(td), 1, 1, cal);
 
-        if (td.Date == nextYear.Date) // New Year
+        if (td.Date == newYear.Date) // New Year
         {
             return "PartyHat.prefab"; // Party Hat
         }
@@ -452,9 +451,9 @@ public class HolidayHatPlugin : BaseUnityPlugin
             return "SantaHat.prefab";
         }
 
-        DateTime christmas2 = cal.AddDays(christmas, 1);
+        DateTime boxingDay = cal.AddDays(christmas, 1);
         // 26 December.
-        if (td.Date == christmas2.Date) // US / UK / CA
+        if (td.Date == boxingDay.Date) // US / UK / CA
         {
             return "Ribbon.prefab";
         }
@@ -521,11 +520,10 @@ public class HolidayHatPlugin : BaseUnityPlugin
     {
         // Throws if the player's default index was never sent through UpdatePlayerDefaultHatIndex.
         int idx = _defaultHatIndexes[player];
-        int holidayPrefabIndex = HolidayHatCosmeticIndex;
 
         // The holiday cosmetic slot, negative indexes and indexes past the game's hat array all
         // collapse to hat 0.
-        return idx == holidayPrefabIndex || idx < 0 || idx >= Singleton<Customization>.Instance.hats.Length ?
+        return idx == HolidayHatCosmeticIndex || idx < 0 || idx >= Singleton<Customization>.Instance.hats.Length ?
             0 :
             idx;
     }
@@ -553,7 +551,7 @@ public class HolidayHatPlugin : BaseUnityPlugin
         Character? playerCharacter = PlayerHandler.GetPlayerCharacter(player);
         if (playerCharacter != null && playerCharacter.refs.customization != null)
         {
-            if (GameHandler.GetService<PersistentPlayerDataService>().GetPlayerData(player) is PersistentPlayerData customization)
+            if (GameHandler.GetService<PersistentPlayerDataService>().GetPlayerData(player) is PersistentPlayerData playerData)
             {
                 // Bots
                 foreach (Character clone in Character.AllBotCharacters)
@@ -561,7 +559,7 @@ public class HolidayHatPlugin : BaseUnityPlugin
                     CharacterCustomization? cc = clone.refs.customization;
                     if (cc != null && cc.overridePhotonPlayer != null && cc.overridePhotonPlayer.UserId == player.UserId)
                     {
-                        HolidayHat.Patchers.HolidayHatPatcher.UpdateHolidayHat(cc, customization, cc.overridePhotonPlayer);
+                        HolidayHatPatcher.UpdateHolidayHat(cc, playerData, cc.overridePhotonPlayer);
                         Log.LogDebug($"Updated Hat for {clone} (copy of {playerCharacter})");
                     }
                 }
