@@ -105,11 +105,11 @@ public static class Oklab
         var m = m_ * m_ * m_;
         var s = s_ * s_ * s_;
 
-        var a = 4.0767417f * l - 3.3077116f * m + 0.23096994f * s;
-        var b = -1.268438f * l + 2.6097574f * m - 0.34131938f * s;
-        var c3 = -0.0041960864f * l - 0.7034186f * m + 1.7076147f * s;
+        var r = 4.0767417f * l - 3.3077116f * m + 0.23096994f * s;
+        var g = -1.268438f * l + 2.6097574f * m - 0.34131938f * s;
+        var b = -0.0041960864f * l - 0.7034186f * m + 1.7076147f * s;
         // The result is not clamped. Out-of-gamut Oklab values give channels outside [0,1].
-        return new Color(a, b, c3);
+        return new Color(r, g, b);
     }
 
     /// <summary>
@@ -170,7 +170,7 @@ public static class Oklab
 
         // Chroma is set before the conversion below so the RGB round trip uses the interpolated
         // chroma.
-        mixedOklch!.C = Mathf.Lerp(startOklch.C, endOklch.C, f);
+        mixedOklch.C = Mathf.Lerp(startOklch.C, endOklch.C, f);
 
         // This averages the chroma-corrected Oklab lerp with a plain RGB lerp, in linear RGB.
         mixedOklch = ToOklch(Color.Lerp(
