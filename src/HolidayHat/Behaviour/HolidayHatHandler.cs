@@ -170,12 +170,12 @@ public class HolidayHatHandler : MonoBehaviourPunCallbacks
 
             if (customization is not null)
             {
-                PersistentPlayerData customizationData = GameHandler.GetService<PersistentPlayerDataService>().GetPlayerData(p);
+                PersistentPlayerData playerData = GameHandler.GetService<PersistentPlayerDataService>().GetPlayerData(p);
 
-                if (customizationData != null && customizationData.customizationData.currentHat == HolidayHatPlugin.HolidayHatCosmeticIndex)
+                if (playerData != null && playerData.customizationData.currentHat == HolidayHatPlugin.HolidayHatCosmeticIndex)
                 {
                     HolidayHatPlugin.Log.LogDebug($"Updating character {character.characterName}'s hats {reason}...");
-                    Patchers.HolidayHatPatcher.UpdateHolidayHat(customization, customizationData, p);
+                    Patchers.HolidayHatPatcher.UpdateHolidayHat(customization, playerData, p);
                     HolidayHatPlugin.UpdatePlayerDummies(p);
                 }
                 else
