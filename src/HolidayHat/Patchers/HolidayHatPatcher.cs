@@ -648,13 +648,13 @@ public static class HolidayHatPatcher {
             // Petrified dummies replace every skin-tone material with the first material of a
             // fixed child renderer, which is taken by hierarchy position.
             if (__instance.TryGetComponent(out Peak.PetrifiedScout ps)) {
-                Material good = ps.transform.GetChild(0).GetChild(4).GetComponent<Renderer>().materials[0];
+                Material statueMaterial = ps.transform.GetChild(0).GetChild(4).GetComponent<Renderer>().materials[0];
                 var materials = __instance.refs.playerHats[currentHat].materials;
 
 
                 for (int j = 0, l = materials.Length; j < l; j++) {
                     if (materials[j].GetFloat(UseSkinTone) >= 1) {
-                        materials[j] = good;
+                        materials[j] = statueMaterial;
                     }
                 }
 
